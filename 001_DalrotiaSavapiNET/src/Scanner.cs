@@ -54,7 +54,7 @@ namespace Dalrotia.SavapiNET
         /// Static, so every scanner starts its APC events from the same default answer. A handler
         /// can still change the answer for a single event.
         /// </summary>
-        public static ApcScanResult ApcScanAction = ApcScanResult.Skip;
+        public static ApcScanResult ApcScanAction = ApcScanResult.Continue;
         /// <summary>
         /// Created with zero participants by CreateSyncStrctures. Its post-phase action reloads the
         /// engine once every registered participant has signalled.
@@ -95,12 +95,13 @@ namespace Dalrotia.SavapiNET
 
             // Only scanners that own their instance react to reload events. An adopted on-access
             // instance is never released or recreated here.
-            if (!isOnAccessScanner && Savapi.EngineReloadHandling == ReloadEngineHandlingType.Enabled)
+            if (!isOnAccessScanner && Savapi.EngineReloadHandling == EngineReloadHandling.Automatic)
             {
                 // Subscribes to the static EngineReload delegate, so one invocation reaches every
                 // subscribed scanner. ReloadRequired makes each scanner recreate its instance on
                 // its own, while ReleaseScannerForEngineReload makes each one join the barrier.
-                EngineReload += (sender, args) =>
+                scannersBarrier.AddParticipant();
+                engineReloadHandler = (sender, args) =>
                 {
                     if (args.ReloadEvent == ReloadEvent.ReloadRequired)
                     {
@@ -111,6 +112,7 @@ namespace Dalrotia.SavapiNET
                         ReleaseScannerForEngineReload();
                     }
                 };
+                EngineReload += engineReloadHandler;
 
             }
         }
@@ -565,6 +567,15 @@ namespace Dalrotia.SavapiNET
             return isScanning;
         }
 
+        /// <summary>
+        /// Gets a stream over the file this scanner is scanning; meant for use inside a scan
+        /// callback.
+        /// </summary>
+        public ScannedFileStream GetScannedFileStream()
+        {
+            return new ScannedFileStream(savapiInstance);
+        }
+
         public IntPtr GetSavapiInstance()
         {
             // After a reload this returns a different handle, so callers should read it again
@@ -606,7 +617,12 @@ namespace Dalrotia.SavapiNET
                 // untouched.
                 ReleaseSavapiInstance();
 
-                EngineReload = null; // Unregister for events     
+                if (engineReloadHandler != null)
+                {
+                    EngineReload -= engineReloadHandler;
+                    scannersBarrier.RemoveParticipant();
+                    engineReloadHandler = null;
+                }
                 if (instanceMutex != null)
                 {
                     instanceMutex.Dispose();
@@ -627,6 +643,7 @@ namespace Dalrotia.SavapiNET
         /// scanner.
         /// </summary>
         public static EventHandler<ReloadEngineEventArgs> EngineReload;
+        private EventHandler<ReloadEngineEventArgs> engineReloadHandler;
 
     }
 

@@ -15,6 +15,7 @@ using System.IO;
 using System.Threading;
 using System.Diagnostics;
 using System.Security.Cryptography.X509Certificates;
+using Dalrotia.EndpointProtection;
 
 namespace Dalrotia.SavapiNET
 {
