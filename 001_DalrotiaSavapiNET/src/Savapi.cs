@@ -6,7 +6,6 @@
  */
 using System;
 using System.Collections.Generic;
-using System.Linq;
 using System.Runtime.InteropServices;
 
 namespace Dalrotia.SavapiNET
@@ -169,11 +168,6 @@ namespace Dalrotia.SavapiNET
 
             Scanner.EngineReload(null, new ReloadEngineEventArgs(ReloadEvent.ReleaseScannerForEngineReload));
         }
-
-        /// <summary>
-        /// The scanners of the instances that the engine handed back for on-access scanning.
-        /// </summary>
-        public static IEnumerable<Scanner> OnAccessScanners => onAccessScanners.Select(o => o.scanner);
 
         /// <summary>
         /// Starts on-access scanning; each instance the engine hands back gets a Scanner whose

@@ -3,7 +3,9 @@
  * calls; the real engine cannot be had here. It holds exactly the SAVAPI_* calls that
  * NativeMethods declares. Its only signature is the standard antivirus test string; every file
  * without it is clean. Options are kept per instance as text. Strings cross the boundary as
- * UTF-16, as the managed side marshals them.
+ * UTF-16, as the managed side marshals them. In place of the system's file-access filter, on-access
+ * scanning watches the folder named by the environment variable SAVAPI_ONACCESS_PATH and scans
+ * each file written there with the on-access instances in turn.
  */
 #define _GNU_SOURCE
 #include <errno.h>
@@ -11,7 +13,9 @@
 #include <stdint.h>
 #include <stdio.h>
 #include <stdlib.h>
+#include <poll.h>
 #include <string.h>
+#include <sys/inotify.h>
 #include <sys/stat.h>
 #include <time.h>
 #include <unistd.h>
@@ -64,6 +68,10 @@ static char *vdf_dir;
 static log_callback log_cb;
 static void *log_user_data;
 static instance *instances;
+static volatile int watching;
+static int watch_fd;
+static char *watch_dir;
+static pthread_t watcher;
 
 static const char *default_options[OPT_COUNT] = {
     [1] = "1", [2] = "104857600", [3] = "20", [4] = "150", [5] = "10000", [6] = "0", [7] = "0", [8] = "1",
@@ -158,6 +166,7 @@ static void free_instance(instance *in)
 int SAVAPI_uninitialize(void)
 {
     if (!initialized) return NOT_INITIALIZED;
+    if (watching) { watching = 0; pthread_join(watcher, NULL); }
     log_message(1, "engine uninitialized");
     pthread_mutex_lock(&lock);
     /* The on-access instances belong to the engine and go with it. */
@@ -211,7 +220,7 @@ int SAVAPI_register_callback(instance *in, int type, callback cb)
 
 int SAVAPI_unregister_callback(instance *in, int type, callback cb)
 {
-    if (!in || type < 0 || type >= CB_COUNT || in->callbacks[type] != cb) return INVALID_PARAMETER;
+    if (!in || type < 0 || type >= CB_COUNT) return INVALID_PARAMETER;
     in->callbacks[type] = NULL;
     return OK;
 }
@@ -390,12 +399,54 @@ int SAVAPI_reload_engine(void)
     return OK;
 }
 
+int SAVAPI_scan(instance *in, const wchar16 *file);
+
+/* The on-access threads: each file closed after writing in the watched folder is scanned. */
+static void *watch(void *arg)
+{
+    char buffer[4096], path[4200];
+    int next = 0;
+    while (watching) {
+        struct pollfd p = { watch_fd, POLLIN, 0 };
+        if (poll(&p, 1, 100) <= 0) continue;
+        ssize_t n = read(watch_fd, buffer, sizeof buffer);
+        for (char *e = buffer; n > 0 && e < buffer + n; e += sizeof(struct inotify_event) + ((struct inotify_event *)e)->len) {
+            struct inotify_event *event = (struct inotify_event *)e;
+            if (!event->len || strstr(event->name, ".infected")) continue;
+            snprintf(path, sizeof path, "%s/%s", watch_dir, event->name);
+            instance *in = NULL;
+            pthread_mutex_lock(&lock);
+            int count = 0;
+            for (instance *i = instances; i; i = i->next) count += i->on_access;
+            int pick = count ? next++ % count : 0;
+            for (instance *i = instances; i && !in; i = i->next)
+                if (i->on_access && pick-- == 0) in = i;
+            pthread_mutex_unlock(&lock);
+            if (!in) continue;
+            wchar16 *name = to_utf16(path);
+            SAVAPI_scan(in, name);
+            free(name);
+        }
+    }
+    close(watch_fd);
+    free(watch_dir);
+    return NULL;
+}
+
 int SAVAPI_onaccess_start(on_access_init *init, instance_callback cb)
 {
     if (!initialized) return NOT_INITIALIZED;
     if (!init || !cb || init->threads == 0) return INVALID_PARAMETER;
     for (uint32_t i = 0; i < init->threads; i++)
         if (cb(new_instance(1)) != OK) return ERROR;
+    const char *dir = getenv("SAVAPI_ONACCESS_PATH");
+    if (dir && !watching) {
+        watching = 1;
+        watch_dir = strdup(dir);
+        watch_fd = inotify_init1(IN_NONBLOCK);
+        inotify_add_watch(watch_fd, watch_dir, IN_CLOSE_WRITE | IN_MOVED_TO);
+        pthread_create(&watcher, NULL, watch, NULL);
+    }
     return OK;
 }
 
