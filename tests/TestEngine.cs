@@ -9,7 +9,7 @@ namespace Dalrotia.Tests
     internal static class TestEngine
     {
         internal const string Eicar = @"X5O!P%@AP[4\PZX54(P^)7CC)7}$EICAR-STANDARD-ANTIVIRUS-TEST-FILE!$H+H*";
-        internal static readonly string BinPath = AppDomain.CurrentDomain.BaseDirectory;
+        internal static readonly string BinPath = Path.GetDirectoryName(typeof(TestEngine).Assembly.Location);
         internal static readonly List<string> LogMessages = new List<string>();
 
         static TestEngine()

@@ -1,0 +1,85 @@
+using System;
+using System.Collections.Generic;
+using System.IO;
+using System.Threading;
+using Dalrotia.EndpointProtection;
+using Dalrotia.SavapiNET;
+using Xunit;
+
+namespace Dalrotia.Tests
+{
+    public class UpdaterTests
+    {
+        public UpdaterTests() { TestEngine.Ensure(); }
+
+        private static string NewServer()
+        {
+            string server = TestEngine.NewDirectory();
+            Directory.CreateDirectory(Path.Combine(server, "idx"));
+            Directory.CreateDirectory(Path.Combine(server, "vdf"));
+            TestEngine.WriteFile(Path.Combine(server, "vdf"), "update-test.vdf", "signatures " + Guid.NewGuid());
+            TestEngine.WriteFile(Path.Combine(server, "vdf"), "update-test2.vdf", "more");
+            TestEngine.WriteFile(Path.Combine(server, "idx"), "master.idx", "vdf/update-test.vdf\nvdf/update-test2.vdf\n");
+            return server;
+        }
+
+        [Fact]
+        public void UpdateEngineRunsTheSignedToolAndReloadsTheEngine()
+        {
+            string server = NewServer();
+            var updater = new Updater();
+            var progress = new List<int>();
+            UpdateResult? result = null;
+            var reloaded = new ManualResetEventSlim();
+            EventHandler<ReloadEngineEventArgs> onReloaded = (s, e) => reloaded.Set();
+            updater.UpdateProgress += (s, p) => progress.Add(p);
+            updater.UpdateFinished += (s, e) => result = e.UpdateResult;
+            Savapi.EngineReloaded += onReloaded;
+            try
+            {
+                updater.UpdateEngine(new cProxyObject { IsUseOurServer = true, CdnInstallUrl = new Uri(server).AbsoluteUri });
+                Assert.Equal(UpdateResult.Success, result);
+                Assert.True(reloaded.Wait(TimeSpan.FromSeconds(10)));
+            }
+            finally
+            {
+                Savapi.EngineReloaded -= onReloaded;
+            }
+            Assert.Equal(new[] { 50, 100 }, progress);
+            Assert.Equal(File.ReadAllText(Path.Combine(server, "vdf", "update-test.vdf")), File.ReadAllText(Path.Combine(TestEngine.BinPath, "update-test.vdf")));
+        }
+
+        [Fact]
+        public void UpdateEngineReportsDownloadErrorWithoutReload()
+        {
+            var updater = new Updater();
+            UpdateResult? result = null;
+            updater.UpdateFinished += (s, e) => result = e.UpdateResult;
+            updater.UpdateEngine(new cProxyObject { IsUseOurServer = true, CdnInstallUrl = new Uri(Path.Combine(TestEngine.NewDirectory(), "none")).AbsoluteUri });
+            Assert.Equal(UpdateResult.DownloadError, result);
+        }
+
+        [Fact]
+        public void UpdateEngineRefusesAnUnsignedTool()
+        {
+            string bin = TestEngine.NewDirectory();
+            File.Copy(Path.Combine(TestEngine.BinPath, "..", "..", "..", "..", "stubs", "avupdate", "avupdate.unsigned.exe"), Path.Combine(bin, "avupdate.exe"));
+            var updater = new Updater();
+            bool finished = false;
+            updater.UpdateFinished += (s, e) => finished = true;
+            Savapi.Uninitialize();
+            try
+            {
+                Savapi.Initialize(bin, null);
+                updater.UpdateEngine(new cProxyObject { IsUseOurServer = true, CdnInstallUrl = new Uri(NewServer()).AbsoluteUri });
+            }
+            finally
+            {
+                Savapi.Uninitialize();
+                Savapi.Initialize(TestEngine.BinPath, null);
+            }
+            Assert.False(finished);
+            Assert.False(File.Exists(Path.Combine(bin, "update-test.vdf")));
+        }
+    }
+}
