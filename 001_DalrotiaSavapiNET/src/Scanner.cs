@@ -56,8 +56,9 @@ namespace Dalrotia.SavapiNET
         /// </summary>
         public static ApcScanResult ApcScanAction = ApcScanResult.Continue;
         /// <summary>
-        /// Created with zero participants by CreateSyncStrctures. Its post-phase action reloads the
-        /// engine once every registered participant has signalled.
+        /// Created with zero participants by CreateSyncStrctures; each owning scanner joins it in
+        /// ScannerCtorHelper and leaves it in Dispose. Its post-phase action reloads the engine
+        /// once every registered participant has signalled.
         /// </summary>
         static Barrier scannersBarrier = null;
 
