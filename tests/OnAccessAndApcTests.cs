@@ -19,14 +19,14 @@ namespace Dalrotia.Tests
             Environment.SetEnvironmentVariable("SAVAPI_ONACCESS_PATH", dir);
             Savapi.StartOnAccess(2, (s, e) =>
             {
-                e.OnAccessScanAction = e.FileName.EndsWith("delete.com") ? OnAccessScanAction.Delete : OnAccessScanAction.Rename;
+                e.OnAccessScanAction = e.FileName.EndsWith("löschen.com") ? OnAccessScanAction.Delete : OnAccessScanAction.Rename;
                 results.Add(e);
             });
 
             try
             {
             TestEngine.WriteFile(dir, "clean.txt", "clean");
-            string deleted = TestEngine.WriteFile(dir, "delete.com", TestEngine.Eicar);
+            string deleted = TestEngine.WriteFile(dir, "löschen.com", TestEngine.Eicar);
             OnAccessFileResultEventArgs result;
             Assert.True(results.TryTake(out result, 10000));
             Assert.Equal(deleted, result.FileName);

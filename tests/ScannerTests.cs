@@ -69,6 +69,33 @@ namespace Dalrotia.Tests
         }
 
         [Fact]
+        public void ZipEntriesAreReportedAndScannedUnlessOpeningIsCancelled()
+        {
+            // One stored entry with a UTF-8 name: local file header, name, then the data.
+            byte[] name = System.Text.Encoding.UTF8.GetBytes("dokümente/eicar.txt"), content = System.Text.Encoding.ASCII.GetBytes(TestEngine.Eicar);
+            string zip = Path.Combine(TestEngine.NewDirectory(), "docs.zip");
+            using (var writer = new BinaryWriter(File.Create(zip)))
+            {
+                writer.Write(0x04034b50); writer.Write((short)10); writer.Write((short)0x800); writer.Write((short)0);
+                writer.Write(0L); writer.Write(content.Length); writer.Write(content.Length); writer.Write((short)name.Length); writer.Write((short)0);
+                writer.Write(name); writer.Write(content);
+            }
+            var contents = new List<string>();
+            string status = null;
+            using (var scanner = new Scanner())
+            {
+                scanner.OnReportContent += (s, e) => contents.Add(e.FileDetails.Name + ":" + e.FileDetails.Type + ":" + e.FileDetails.Level);
+                scanner.OnReportFileStatus += (s, e) => status = e.IsDetected ? e.MalwareName : "clean";
+                scanner.ScanFile(zip);
+                Assert.Equal("Eicar-Test-Signature", status);
+                scanner.OnArchiveOpen += (s, e) => e.Cancel = e.OpenArchiveData.FileDetails.Name == zip && e.OpenArchiveData.FileDetails.Type == FileType.Archive;
+                scanner.ScanFile(zip);
+            }
+            Assert.Equal("clean", status);
+            Assert.Equal(new[] { "dokümente/eicar.txt:InArchive:1" }, contents);
+        }
+
+        [Fact]
         public void ScanDirectoryOfMissingDirectoryReportsError()
         {
             using (var scanner = new Scanner())

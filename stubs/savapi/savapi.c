@@ -2,10 +2,12 @@
  * Stand-in for the native virus-scanning engine library (libsavapi.so) that Dalrotia.SavapiNET
  * calls; the real engine cannot be had here. It holds exactly the SAVAPI_* calls that
  * NativeMethods declares. Its only signature is the standard antivirus test string; every file
- * without it is clean. Options are kept per instance as text. Strings cross the boundary as
- * UTF-16, as the managed side marshals them. In place of the system's file-access filter, on-access
- * scanning watches the folder named by the environment variable SAVAPI_ONACCESS_PATH and scans
- * each file written there with the on-access instances in turn.
+ * without it is clean. A file that begins with a zip entry header is an archive: after the
+ * archive-open callback, its stored entries are reported as content and searched. Options are kept
+ * per instance as text. Strings cross the boundary as UTF-16, as the managed side marshals them;
+ * file names are UTF-8 on disk. In place of the system's file-access filter, on-access scanning
+ * watches the folder named by the environment variable SAVAPI_ONACCESS_PATH and scans each file
+ * written there with the on-access instances in turn.
  */
 #define _GNU_SOURCE
 #include <errno.h>
@@ -34,6 +36,8 @@ enum { OA_ALLOW, OA_DENY, OA_DELETE, OA_RENAME, OA_WIPE };
 
 #define SIGNATURE "X5O!P%@AP[4\\PZX54(P^)7CC)7}$EICAR-STANDARD-ANTIVIRUS-TEST-FILE!$H+H*"
 #define SIGNATURE_NAME "Eicar-Test-Signature"
+#define ZIP_ENTRY "PK\3\4"
+enum { FT_ARCHIVE = 1, FT_IN_ARCHIVE = 2 };
 
 typedef struct { wchar16 *name; int type; uint32_t level; } file_details;
 typedef struct { wchar16 *name, *type, *message, *app_flags; uint32_t removable; uint16_t strict; } malware_info;
@@ -94,21 +98,36 @@ static char *to_utf8(const wchar16 *s)
     char *out = malloc(n * 3 + 1), *p = out;
     for (size_t i = 0; i < n; i++) {
         uint32_t c = s[i];
+        if (c >= 0xD800 && c < 0xDC00 && s[i + 1] >= 0xDC00 && s[i + 1] < 0xE000)
+            c = 0x10000 + ((c - 0xD800) << 10) + (s[++i] - 0xDC00);
         if (c < 0x80) *p++ = c;
         else if (c < 0x800) { *p++ = 0xC0 | c >> 6; *p++ = 0x80 | (c & 0x3F); }
-        else { *p++ = 0xE0 | c >> 12; *p++ = 0x80 | (c >> 6 & 0x3F); *p++ = 0x80 | (c & 0x3F); }
+        else if (c < 0x10000) { *p++ = 0xE0 | c >> 12; *p++ = 0x80 | (c >> 6 & 0x3F); *p++ = 0x80 | (c & 0x3F); }
+        else { *p++ = 0xF0 | c >> 18; *p++ = 0x80 | (c >> 12 & 0x3F); *p++ = 0x80 | (c >> 6 & 0x3F); *p++ = 0x80 | (c & 0x3F); }
     }
     *p = 0;
     return out;
 }
 
-/* Widens ASCII text, which is all this stand-in produces itself. */
+/* Decodes n bytes of UTF-8 text (file names, zip entry names, option values) to UTF-16. */
+static wchar16 *to_utf16n(const char *s, size_t n)
+{
+    wchar16 *out = malloc((n + 1) * sizeof(wchar16)), *p = out;
+    for (size_t i = 0; i < n;) {
+        unsigned char c = s[i++];
+        int extra = c >= 0xF0 ? 3 : c >= 0xE0 ? 2 : c >= 0xC0 ? 1 : 0;
+        uint32_t u = extra ? c & (0x3F >> extra) : c;
+        for (; extra > 0 && i < n; extra--) u = u << 6 | (s[i++] & 0x3F);
+        if (u >= 0x10000) { u -= 0x10000; *p++ = 0xD800 | u >> 10; *p++ = 0xDC00 | (u & 0x3FF); }
+        else *p++ = u;
+    }
+    *p = 0;
+    return out;
+}
+
 static wchar16 *to_utf16(const char *s)
 {
-    size_t n = strlen(s);
-    wchar16 *out = malloc((n + 1) * sizeof(wchar16));
-    for (size_t i = 0; i <= n; i++) out[i] = (unsigned char)s[i];
-    return out;
+    return to_utf16n(s, strlen(s));
 }
 
 static wchar16 *dup16(const wchar16 *s)
@@ -277,6 +296,40 @@ static int read_file(instance *in, FILE *f, char **data, long *size)
     return OK;
 }
 
+static int has_signature(const void *data, long size)
+{
+    return memmem(data, size, SIGNATURE, strlen(SIGNATURE)) != NULL;
+}
+
+static long le(const unsigned char *p, int bytes)
+{
+    long v = 0;
+    while (bytes--) v = v << 8 | p[bytes];
+    return v;
+}
+
+/* A zip archive: once the archive-open callback lets it be opened, each stored (uncompressed)
+ * entry is reported through the content callback and searched; compressed entries are not unpacked. */
+static int scan_zip(instance *in, file_details *archive, const unsigned char *data, long size)
+{
+    struct { int flags; file_details file; } open_data = { 0, *archive };
+    if (call(in, CB_ARCHIVE_OPEN, &open_data)) return 0;
+    int infected = 0;
+    for (long at = 0; at + 30 <= size && memcmp(data + at, ZIP_ENTRY, 4) == 0;) {
+        long length = le(data + at + 18, 4), name_length = le(data + at + 26, 2);
+        long start = at + 30 + name_length + le(data + at + 28, 2);
+        if (start + length > size) break;
+        if (le(data + at + 8, 2) == 0) {
+            file_details entry = { to_utf16n((const char *)data + at + 30, name_length), FT_IN_ARCHIVE, 1 };
+            call(in, CB_CONTENT, &entry);
+            free(entry.name);
+            infected |= has_signature(data + start, length);
+        }
+        at = start + length;
+    }
+    return infected;
+}
+
 int SAVAPI_scan(instance *in, const wchar16 *file)
 {
     if (!initialized) return NOT_INITIALIZED;
@@ -312,7 +365,10 @@ int SAVAPI_scan(instance *in, const wchar16 *file)
         long size;
         status = read_file(in, f, &data, &size);
         if (status != OK) goto done;
-        infected = memmem(data, size, SIGNATURE, strlen(SIGNATURE)) != NULL;
+        if (size >= 4 && memcmp(data, ZIP_ENTRY, 4) == 0) {
+            details.type = FT_ARCHIVE;
+            infected = scan_zip(in, &details, (unsigned char *)data, size);
+        } else infected = has_signature(data, size);
         if (infected) malware = to_utf16(SIGNATURE_NAME);
     }
     type = to_utf16(infected ? "virus" : "");
@@ -364,14 +420,17 @@ int SAVAPI_get(instance *in, int id, wchar16 *value, uint32_t *size)
     if (!in || !size) return INVALID_PARAMETER;
     char *text = option_value(in, id);
     if (!text) return UNKNOWN_OPTION;
-    uint32_t needed = strlen(text) + 1;
+    wchar16 *wide = to_utf16(text);
+    uint32_t needed = 1;
+    while (wide[needed - 1]) needed++;
     int status = OK;
     if (!value || *size < needed) {
         *size = needed;
         status = BUFFER_TOO_SMALL;
     } else {
-        for (uint32_t i = 0; i < needed; i++) value[i] = (unsigned char)text[i];
+        memcpy(value, wide, needed * sizeof(wchar16));
     }
+    free(wide);
     free(text);
     return status;
 }
