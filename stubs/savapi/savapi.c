@@ -37,7 +37,7 @@ enum { OA_ALLOW, OA_DENY, OA_DELETE, OA_RENAME, OA_WIPE };
 #define SIGNATURE "X5O!P%@AP[4\\PZX54(P^)7CC)7}$EICAR-STANDARD-ANTIVIRUS-TEST-FILE!$H+H*"
 #define SIGNATURE_NAME "Eicar-Test-Signature"
 #define ZIP_ENTRY "PK\3\4"
-enum { FT_ARCHIVE = 1, FT_IN_ARCHIVE = 2 };
+enum { FT_ARCHIVE = 1, FT_IN_ARCHIVE = 2, FT_REGULAR = 4 };
 
 typedef struct { wchar16 *name; int type; uint32_t level; } file_details;
 typedef struct { wchar16 *name, *type, *message, *app_flags; uint32_t removable; uint16_t strict; } malware_info;
@@ -253,7 +253,7 @@ int SAVAPI_send_signal(instance *in, int signal, void *data)
 
 static void report_error(instance *in, wchar16 *name, int code)
 {
-    error_data error = { { name, 4, 0 }, 0, 0, code, NULL };
+    error_data error = { { name, FT_REGULAR, 0 }, 0, 0, code, NULL };
     call(in, CB_ERROR, &error);
 }
 
@@ -337,7 +337,7 @@ int SAVAPI_scan(instance *in, const wchar16 *file)
     in->abort = 0;
     wchar16 *name = dup16(file);
     char *path = to_utf8(file);
-    file_details details = { name, 4, 0 };
+    file_details details = { name, FT_REGULAR, 0 };
     int status = OK, infected = 0;
     char *data = NULL;
     wchar16 *malware = NULL, *type = NULL;
@@ -457,8 +457,6 @@ int SAVAPI_reload_engine(void)
     log_message(1, "engine reloaded");
     return OK;
 }
-
-int SAVAPI_scan(instance *in, const wchar16 *file);
 
 /* The on-access threads: each file closed after writing in the watched folder is scanned. */
 static void *watch(void *arg)
