@@ -33,6 +33,8 @@ namespace Dalrotia.Tests
             Assert.Equal((uint)System.Diagnostics.Process.GetCurrentProcess().Id, result.FileResult.Pid);
             TestEngine.WriteFile(dir, "rename.com", TestEngine.Eicar);
             Assert.True(results.TryTake(out result, 10000));
+            // The engine applies the action after the handler has returned.
+            System.Threading.SpinWait.SpinUntil(() => !File.Exists(deleted) && !File.Exists(Path.Combine(dir, "rename.com")), 10000);
             Assert.Equal(new[] { "clean.txt", "rename.com.infected" }, Directory.GetFiles(dir).Select(Path.GetFileName).OrderBy(f => f));
             }
             finally

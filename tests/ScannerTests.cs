@@ -18,6 +18,17 @@ namespace Dalrotia.Tests
             Assert.True(Savapi.IsInitialized);
             Assert.Equal(TestEngine.BinPath, Savapi.SavapiSdkBinPath);
             Assert.Contains("engine initialized from " + TestEngine.BinPath, TestEngine.LogMessages);
+
+            // Without an initialized engine no scanner can be made, and the constructor says so.
+            Savapi.Uninitialize();
+            try
+            {
+                Assert.Equal(Status.NotInitialized, Assert.Throws<SavapiException>(() => new Scanner()).Status);
+            }
+            finally
+            {
+                Savapi.Initialize(TestEngine.BinPath, null);
+            }
         }
 
         [Fact]
@@ -177,11 +188,15 @@ namespace Dalrotia.Tests
             {
                 pool.OnReportFileStatus += (s, e) => { if (e.IsDetected) lock (detected) detected.Add(Path.GetFileName(e.FileName)); };
                 pool.Options.ScanTimeout = 45;
+                // An abort made while the pool is idle does not skip the next scans.
+                pool.AbortScan();
                 pool.ScanDirectory(dir);
                 Assert.Equal(6, pool.TotalFilesScannedPool);
                 Assert.All(pool.ScanAgents, a => Assert.Equal(45u, a.Scanner.Options.ScanTimeout));
+                pool.AbortScan();
+                pool.ScanFile(Path.Combine(dir, "0.txt"));
             }
-            Assert.Equal(new[] { "0.txt", "2.txt", "4.txt" }, detected.OrderBy(d => d));
+            Assert.Equal(new[] { "0.txt", "0.txt", "2.txt", "4.txt" }, detected.OrderBy(d => d));
         }
     }
 }

@@ -1,7 +1,9 @@
 using System;
 using System.Collections.Generic;
 using System.IO;
+using System.Linq;
 using System.Threading;
+using System.Threading.Tasks;
 using Dalrotia.EndpointProtection;
 using Dalrotia.SavapiNET;
 using Xunit;
@@ -40,12 +42,21 @@ namespace Dalrotia.Tests
                 updater.UpdateEngine(new cProxyObject { IsUseOurServer = true, CdnInstallUrl = new Uri(server).AbsoluteUri });
                 Assert.Equal(UpdateResult.Success, result);
                 Assert.True(reloaded.Wait(TimeSpan.FromSeconds(10)));
+                Assert.Equal(new[] { 50, 100 }, progress);
+
+                // The tool writes a line to standard error for each file; a long list must not block it.
+                File.WriteAllText(Path.Combine(server, "idx", "master.idx"), string.Concat(Enumerable.Repeat("vdf/update-test2.vdf\n", 2000)));
+                result = null;
+                reloaded.Reset();
+                var run = Task.Run(() => updater.UpdateEngine(new cProxyObject { IsUseOurServer = true, CdnInstallUrl = new Uri(server).AbsoluteUri }));
+                Assert.True(run.Wait(TimeSpan.FromSeconds(60)));
+                Assert.Equal(UpdateResult.Success, result);
+                Assert.True(reloaded.Wait(TimeSpan.FromSeconds(10)));
             }
             finally
             {
                 Savapi.EngineReloaded -= onReloaded;
             }
-            Assert.Equal(new[] { 50, 100 }, progress);
             Assert.Equal(File.ReadAllText(Path.Combine(server, "vdf", "update-test.vdf")), File.ReadAllText(Path.Combine(TestEngine.BinPath, "update-test.vdf")));
         }
 
@@ -80,6 +91,10 @@ namespace Dalrotia.Tests
             }
             Assert.False(finished);
             Assert.False(File.Exists(Path.Combine(bin, "update-test.vdf")));
+
+            // The refused run leaves the updater free for the next one.
+            updater.UpdateEngine(new cProxyObject { IsUseOurServer = true, CdnInstallUrl = new Uri(Path.Combine(TestEngine.NewDirectory(), "none")).AbsoluteUri });
+            Assert.True(finished);
         }
     }
 }

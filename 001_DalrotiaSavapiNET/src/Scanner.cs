@@ -132,7 +132,10 @@ namespace Dalrotia.SavapiNET
             }
             catch (Exception)
             {
-                // ignore
+                // The caller gets the error instead of a scanner without a handle, and the
+                // finalizer does not run Dispose on the half-built object.
+                GC.SuppressFinalize(this);
+                throw;
             }
         }
 
@@ -274,6 +277,7 @@ namespace Dalrotia.SavapiNET
         /// </summary>
         public static void DisposeSyncStructures()
         {
+            scannersBarrier.Dispose();
             globalMutex.Dispose();
         }
 

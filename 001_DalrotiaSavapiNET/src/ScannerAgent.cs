@@ -75,6 +75,7 @@ namespace Dalrotia.SavapiNET
                     // Scanner.ScanFile also sets and clears its own FilePath, so the assignments
                     // around this call matter only for other IScanner implementations.
                     scanner.ScanFile(path);
+                    Interlocked.Decrement(ref scannerPool.pendingScans);
 
                     scanner.FilePath = "";
 

@@ -23,6 +23,10 @@ namespace Dalrotia.SavapiNET
         private readonly SavapiOptions options;
         private readonly FileSystemEnumerator fileSystemEnumerator;
         private bool abortScan;
+        /// <summary>
+        /// Paths queued and not yet scanned, counting the one an agent has taken but not finished.
+        /// </summary>
+        internal int pendingScans;
 
         /// <summary>
         /// Each event starts with an empty handler, so raising it never needs a null check.
@@ -119,6 +123,8 @@ namespace Dalrotia.SavapiNET
 
         public Status ScanFile(string filePath)
         {
+            // An abort made while no scan ran must not skip this file.
+            this.abortScan = false;
             var result = this.ScanFileWithAbort(filePath);
             // The abort flag is cleared when the call returns, so an abort only skips queueing
             // until then and the next scan works normally.
@@ -128,17 +134,20 @@ namespace Dalrotia.SavapiNET
 
         public void ScanDirectory(string directoryPath)
         {
+            this.abortScan = false;
             // Exceptions raised during enumeration go to ReportException instead of stopping the
             // caller.
             this.fileSystemEnumerator.Enumerate(directoryPath, file => this.ScanFileWithAbort(file), this.ReportException);
 
             this.abortScan = false;
-            // Returns only once the queue is empty and no scanner reports that it is scanning.
+            // Returns only once no path is queued or pending and no scanner reports that it is
+            // scanning.
             WaitUntilAgentsFinished();
         }
 
         public void EnqueueScan(string filePath)
         {
+            Interlocked.Increment(ref this.pendingScans);
             this.scanJobs.Add(filePath);
         }
 
@@ -152,7 +161,8 @@ namespace Dalrotia.SavapiNET
             }
 
             string filePath;
-            while(this.scanJobs.TryTake(out filePath));
+            while(this.scanJobs.TryTake(out filePath))
+                Interlocked.Decrement(ref this.pendingScans);
         }
 
         internal List<ScannerAgent> ScanAgents
@@ -173,13 +183,13 @@ namespace Dalrotia.SavapiNET
 
         public void WaitUntilAgentsFinished()
         {
-            // Polls every 100 ms with no timeout, so the loop keeps waiting as long as a scanner
-            // reports that it is scanning.
+            // Polls every 100 ms with no timeout, so the loop keeps waiting as long as a path is
+            // pending or a scanner reports that it is scanning.
             const int maxSpinTimeInMs = 100;
 
             while (true)
             {
-                if (this.scanJobs.Count == 0 && this.AgentsFinished())
+                if (this.scanJobs.Count == 0 && this.pendingScans == 0 && this.AgentsFinished())
                 {
                     break;
                 }

@@ -46,6 +46,7 @@ namespace Dalrotia.SavapiNET
         /// <summary>
         /// Static, so every Updater instance shares the same count. Each finished process adds one,
         /// and HandleUpddateFinished compares the total with MAX_RETRY_COUNT to pick a fallback.
+        /// It goes back to 0 once a run and its retries have been handled.
         /// </summary>
         public static int RETRY_COUNT = 0;
 
@@ -84,8 +85,12 @@ namespace Dalrotia.SavapiNET
             string programPath = Path.Combine(Savapi.SavapiSdkBinPath, "avupdate.exe");
 
             //check for valid dalrotia file // avoid DLL Search Order Hijacking)
+            // A refused or missing tool clears the flag again, so a later call can still update.
             if (!IsDalrotiaSignedFile(programPath))
+            {
+                Interlocked.Exchange(ref updateOnProgress, 0);
                 return;
+            }
 
             // Server precedence is as follows. IsDBFromInternet uses the default server. Otherwise
             // the B2B URL is used when that server is enabled, has a URL and is not marked failed.
@@ -193,6 +198,9 @@ namespace Dalrotia.SavapiNET
                 // lines are missed.
                 updateProcess.OutputDataReceived += handler;
                 updateProcess.BeginOutputReadLine();
+                // Standard error is read too and its lines dropped, so a tool that writes much
+                // there cannot fill the pipe and block before it exits.
+                updateProcess.BeginErrorReadLine();
                 // The parameterless WaitForExit also waits for redirected output to finish, so
                 // every progress event is raised before the finish handling runs.
                 updateProcess.WaitForExit();
@@ -226,17 +234,25 @@ namespace Dalrotia.SavapiNET
                 throw new Exception(string.Format("Could not start {0} {1}.", programPath, parameters));
             }
 
-            // Exited is raised only when EnableRaisingEvents is true.
+            // Exited is raised only when EnableRaisingEvents is true. A tool that exits before the
+            // HasExited check below can reach both places, so only the first one handles it and
+            // then disposes the process.
+            int handled = 0;
             updateProcess.EnableRaisingEvents = true;
             updateProcess.Exited += (sender, args) =>
                                         {
                                             Process updateProcessSender = sender as Process;
-                                            HandleUpddateFinished(updateProcessSender);
+                                            if (Interlocked.Exchange(ref handled, 1) == 0)
+                                            {
+                                                HandleUpddateFinished(updateProcessSender);
+                                                updateProcessSender.Dispose();
+                                            }
                                         };
 
-            if (updateProcess.HasExited)
+            if (updateProcess.HasExited && Interlocked.Exchange(ref handled, 1) == 0)
             {
                 HandleUpddateFinished(updateProcess);
+                updateProcess.Dispose();
             }
         }
 
@@ -315,6 +331,8 @@ namespace Dalrotia.SavapiNET
                 currentUpdateProcessId = 0;
                 updateOnProgress = 0;
             }
+            // The run and its retries are over here, so the next run counts from 0 again.
+            RETRY_COUNT = 0;
 
             // For -1, the reload step is skipped, since any retry has already run its own finish
             // handling.

@@ -2,8 +2,9 @@
  * Stand-in for the signature update tool avupdate.exe, which cannot be had here. It reads the
  * arguments that Updater builds, fetches every file listed in the server's master file
  * (--internet-srvs plus --master-file, through the proxy when one is given) into --install-dir,
- * prints its progress as "NN%" lines and exits with an UpdateResult code: 0 (Success), 2
- * (DownloadError) when a download failed, 5 (InternalError) on missing arguments. Without
+ * prints its progress as "NN%" lines, writes a diagnostic line for each fetched file to standard
+ * error and exits with an UpdateResult code: 0 (Success), 2 (DownloadError) when a download
+ * failed, 5 (InternalError) on missing arguments. Without
  * --force-update a file that is already the same is not written again.
  */
 using System;
@@ -42,10 +43,12 @@ static class AvUpdate
                 string[] files = client.DownloadString(server.TrimEnd('/') + master).Split(new[] { '\n', '\r' }, StringSplitOptions.RemoveEmptyEntries);
                 for (int i = 0; i < files.Length; i++)
                 {
-                    byte[] data = client.DownloadData(server.TrimEnd('/') + "/" + files[i]);
+                    string url = server.TrimEnd('/') + "/" + files[i];
+                    byte[] data = client.DownloadData(url);
                     string target = Path.Combine(installDir, Path.GetFileName(files[i]));
                     if (force || !File.Exists(target) || !File.ReadAllBytes(target).SequenceEqual(data))
                         File.WriteAllBytes(target, data);
+                    Console.Error.WriteLine("fetched {0} ({1} bytes) into {2}", url, data.Length, target);
                     Console.WriteLine("{0}% {1}", (i + 1) * 100 / files.Length, files[i]);
                 }
             }
