@@ -39,7 +39,8 @@ namespace Dalrotia.Tests
             Savapi.EngineReloaded += onReloaded;
             try
             {
-                updater.UpdateEngine(new cProxyObject { IsUseOurServer = true, CdnInstallUrl = new Uri(server).AbsoluteUri });
+                var proxy = new cProxyObject { IsUseOurServer = true, CdnInstallUrl = new Uri(server).AbsoluteUri };
+                updater.UpdateEngine(proxy);
                 Assert.Equal(UpdateResult.Success, result);
                 Assert.True(reloaded.Wait(TimeSpan.FromSeconds(10)));
                 Assert.Equal(new[] { 50, 100 }, progress);
@@ -48,7 +49,7 @@ namespace Dalrotia.Tests
                 File.WriteAllText(Path.Combine(server, "idx", "master.idx"), string.Concat(Enumerable.Repeat("vdf/update-test2.vdf\n", 2000)));
                 result = null;
                 reloaded.Reset();
-                var run = Task.Run(() => updater.UpdateEngine(new cProxyObject { IsUseOurServer = true, CdnInstallUrl = new Uri(server).AbsoluteUri }));
+                var run = Task.Run(() => updater.UpdateEngine(proxy));
                 Assert.True(run.Wait(TimeSpan.FromSeconds(60)));
                 Assert.Equal(UpdateResult.Success, result);
                 Assert.True(reloaded.Wait(TimeSpan.FromSeconds(10)));

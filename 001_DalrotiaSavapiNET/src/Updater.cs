@@ -234,25 +234,29 @@ namespace Dalrotia.SavapiNET
                 throw new Exception(string.Format("Could not start {0} {1}.", programPath, parameters));
             }
 
-            // Exited is raised only when EnableRaisingEvents is true. A tool that exits before the
-            // HasExited check below can reach both places, so only the first one handles it and
-            // then disposes the process.
+            // A tool that exits before the HasExited check below can reach both places, so only
+            // the first one handles it and then disposes the process.
             int handled = 0;
+            Action<Process> finishOnce = process =>
+            {
+                if (Interlocked.Exchange(ref handled, 1) == 0)
+                {
+                    HandleUpddateFinished(process);
+                    process.Dispose();
+                }
+            };
+
+            // Exited is raised only when EnableRaisingEvents is true.
             updateProcess.EnableRaisingEvents = true;
             updateProcess.Exited += (sender, args) =>
                                         {
                                             Process updateProcessSender = sender as Process;
-                                            if (Interlocked.Exchange(ref handled, 1) == 0)
-                                            {
-                                                HandleUpddateFinished(updateProcessSender);
-                                                updateProcessSender.Dispose();
-                                            }
+                                            finishOnce(updateProcessSender);
                                         };
 
-            if (updateProcess.HasExited && Interlocked.Exchange(ref handled, 1) == 0)
+            if (updateProcess.HasExited)
             {
-                HandleUpddateFinished(updateProcess);
-                updateProcess.Dispose();
+                finishOnce(updateProcess);
             }
         }
 
