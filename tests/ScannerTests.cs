@@ -19,11 +19,14 @@ namespace Dalrotia.Tests
             Assert.Equal(TestEngine.BinPath, Savapi.SavapiSdkBinPath);
             Assert.Contains("engine initialized from " + TestEngine.BinPath, TestEngine.LogMessages);
 
+            // A scanner made before the engine shuts down can still be disposed after it.
+            var scanner = new Scanner();
             // Without an initialized engine no scanner can be made, and the constructor says so.
             Savapi.Uninitialize();
             try
             {
                 Assert.Equal(Status.NotInitialized, Assert.Throws<SavapiException>(() => new Scanner()).Status);
+                scanner.Dispose();
             }
             finally
             {

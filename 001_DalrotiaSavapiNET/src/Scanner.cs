@@ -277,7 +277,6 @@ namespace Dalrotia.SavapiNET
         /// </summary>
         public static void DisposeSyncStructures()
         {
-            scannersBarrier.Dispose();
             globalMutex.Dispose();
         }
 
