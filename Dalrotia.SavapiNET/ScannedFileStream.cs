@@ -96,9 +96,9 @@ namespace Dalrotia.SavapiNET
         /// <returns>the position</returns>
         public long Tell()
         {
-            long posssition = 0;
-            CheckResult(fops.Tell(ref posssition));
-            return posssition;
+            long position = 0;
+            CheckResult(fops.Tell(ref position));
+            return position;
         }
 
         /// <summary>

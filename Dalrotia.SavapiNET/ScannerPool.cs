@@ -175,7 +175,7 @@ namespace Dalrotia.SavapiNET
             for (int i = 0; i < this.scanAgents.Count; i++)
             {
                 // Queues one stop marker per agent. Add blocks while the bounded queue is full.
-                this.scanJobs.Add("STOP#1EC6500B-1D3C-49C1-A5CF-4ED62C4BF78E");
+                this.scanJobs.Add(ScannerAgent.StopTag);
             }
 
             this.scanAgents.ForEach(scanAgent => scanAgent.Dispose());

@@ -4,7 +4,7 @@
  * selects the update server, the proxy and a forced update. It uses an interlocked flag so that
  * only one update runs at a time, and it checks the tool's signer certificate before starting it.
  * UpdateEngineWithProgess blocks until the tool exits and turns output lines that begin with "NN%"
- * into UpdateProgress events. HandleUpddateFinished counts attempts in a static counter and
+ * into UpdateProgress events. HandleUpdateFinished counts attempts in a static counter and
  * re-runs the update with changed server flags on exit code -1. Otherwise it raises
  * UpdateFinished, and after a successful exit it can queue an engine reload.
  */
@@ -45,13 +45,13 @@ namespace Dalrotia.SavapiNET
         public const int MAX_RETRY_COUNT = 3;
         /// <summary>
         /// Static, so every Updater instance shares the same count. Each finished process adds one,
-        /// and HandleUpddateFinished compares the total with MAX_RETRY_COUNT to pick a fallback.
+        /// and HandleUpdateFinished compares the total with MAX_RETRY_COUNT to pick a fallback.
         /// It goes back to 0 once a run and its retries have been handled.
         /// </summary>
         public static int RETRY_COUNT = 0;
 
         /// <summary>
-        /// Retries in HandleUpddateFinished read and change this object, not the one passed to
+        /// Retries in HandleUpdateFinished read and change this object, not the one passed to
         /// UpdateEngine. Unless a caller assigns that same object here, a retry uses the settings
         /// held in this field.
         /// </summary>
@@ -178,8 +178,7 @@ namespace Dalrotia.SavapiNET
                     // the pattern is anchored at the start.
                     if (received != null && ((received.Data) != null) && (!String.IsNullOrEmpty(received.Data.Trim())))
                     {
-                        var temp = received.Data.Trim();
-                        var matchString = Regex.Match(temp, @"(^(?<percent>\d+)\%)");
+                        var matchString = Regex.Match(received.Data.Trim(), @"(^(?<percent>\d+)\%)");
 
                         var percentageString = matchString.Groups["percent"].Value;
 
@@ -207,7 +206,7 @@ namespace Dalrotia.SavapiNET
 
                 if (updateProcess.HasExited)
                 {
-                    HandleUpddateFinished(updateProcess);
+                    HandleUpdateFinished(updateProcess);
                 }
             }
         }
@@ -241,7 +240,7 @@ namespace Dalrotia.SavapiNET
             {
                 if (Interlocked.Exchange(ref handled, 1) == 0)
                 {
-                    HandleUpddateFinished(process);
+                    HandleUpdateFinished(process);
                     process.Dispose();
                 }
             };
@@ -250,8 +249,7 @@ namespace Dalrotia.SavapiNET
             updateProcess.EnableRaisingEvents = true;
             updateProcess.Exited += (sender, args) =>
                                         {
-                                            Process updateProcessSender = sender as Process;
-                                            finishOnce(updateProcessSender);
+                                            finishOnce(sender as Process);
                                         };
 
             if (updateProcess.HasExited)
@@ -267,7 +265,7 @@ namespace Dalrotia.SavapiNET
         /// retry), attempt 3 fails (count 3, fallback), attempt 4 fails (count 4, UpdateFinished
         /// reports -1). That makes at most four runs.
         /// </summary>
-        private void HandleUpddateFinished(Process updateProcess)
+        private void HandleUpdateFinished(Process updateProcess)
         {
             RETRY_COUNT++;
             if (UpdateFinished != null)
@@ -385,7 +383,7 @@ namespace Dalrotia.SavapiNET
             // raised for an unsigned file, gives false.
             try
             {
-                if (!System.IO.File.Exists(filePath))
+                if (!File.Exists(filePath))
                 {
                     return false;
                 }
@@ -401,7 +399,7 @@ namespace Dalrotia.SavapiNET
 
     /// <summary>
     /// A mutable settings bag. UpdateEngine reads it to build the command line, and
-    /// HandleUpddateFinished rewrites IsUseOurServer and IsB2BDBFailed to steer retries.
+    /// HandleUpdateFinished rewrites IsUseOurServer and IsB2BDBFailed to steer retries.
     /// </summary>
     public class cProxyObject
     {
