@@ -236,12 +236,12 @@ namespace Dalrotia.SavapiNET
             // A tool that exits before the HasExited check below can reach both places, so only
             // the first one handles it and then disposes the process.
             int handled = 0;
-            Action<Process> finishOnce = process =>
+            Action finishOnce = () =>
             {
                 if (Interlocked.Exchange(ref handled, 1) == 0)
                 {
-                    HandleUpdateFinished(process);
-                    process.Dispose();
+                    HandleUpdateFinished(updateProcess);
+                    updateProcess.Dispose();
                 }
             };
 
@@ -249,12 +249,12 @@ namespace Dalrotia.SavapiNET
             updateProcess.EnableRaisingEvents = true;
             updateProcess.Exited += (sender, args) =>
                                         {
-                                            finishOnce(sender as Process);
+                                            finishOnce();
                                         };
 
             if (updateProcess.HasExited)
             {
-                finishOnce(updateProcess);
+                finishOnce();
             }
         }
 
